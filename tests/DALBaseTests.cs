@@ -44,8 +44,8 @@ namespace Encore.Tests
 		public void CacheIsSkippedWithinTheSyncOffsetOfTheLastAction()
 		{
 			Thread.CurrentPrincipal = new GenericPrincipal(new EncoreIdentity(), null);
-			Assert.False(new Data().CacheAfter(DateTime.UtcNow));
-			Assert.True(new Data().CacheAfter(DateTime.UtcNow.AddSeconds(-11)));
+			Assert.False(new Data().CacheAfter(DateTime.UtcNow.AddSeconds(-15)));
+			Assert.True(new Data().CacheAfter(DateTime.UtcNow.AddSeconds(-25)));
 		}
 
 		[Fact]

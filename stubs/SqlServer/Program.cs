@@ -72,7 +72,7 @@ namespace Encore.Stubs
 					{
 						// Attention: stop the running statement and acknowledge.
 						_cancelled = true;
-						try { _cmd?.Cancel(); } catch (System.Exception) { }
+						_cmd?.Cancel();
 						request.Wait();
 						Done(0xFD, 0x20, 0, 0);
 						Send();
@@ -366,10 +366,10 @@ namespace Encore.Stubs
 			else
 			{
 				_w.Write(info[1]);
-				if (info[0] == 0x68) _w.Write(Convert.ToBoolean(value));
-				else if (info[0] == 0x6D) _w.Write(Convert.ToDouble(value));
-				else if (info[1] == 8) _w.Write(Convert.ToInt64(value));
-				else _w.Write(Convert.ToInt32(value));
+				_w.Write(info[0] == 0x68 ? BitConverter.GetBytes(Convert.ToBoolean(value))
+					: info[0] == 0x6D ? BitConverter.GetBytes(Convert.ToDouble(value))
+					: info[1] == 8 ? BitConverter.GetBytes(Convert.ToInt64(value))
+					: BitConverter.GetBytes(Convert.ToInt32(value)));
 			}
 		}
 
