@@ -52,7 +52,7 @@ namespace Encore.SqlServer.Contract
 		string DBPassword{set;}
 		string DBServer{get;set;}
 		string DBUsername{set;}
-		new void Disconnect();
+		void Disconnect();
 		
 		new void Dispose();
 
