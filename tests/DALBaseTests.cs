@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Security.Principal;
 using System.Threading;
+using Encore.DataContainers;
 using Encore.DataContainers.Security;
 using Encore.Exception;
 using Encore.SqlServer.Contract;
@@ -37,7 +38,7 @@ namespace Encore.Tests
 		public void UnsupportedCultureGivesAmericanEnglish()
 		{
 			CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
-			Assert.Equal(1033, new Data().Culture);
+			Assert.Equal((int)SupportedLanguage.AmericanEnglish, new Data().Culture);
 		}
 
 		[Fact]
